@@ -28,6 +28,37 @@ namespace BlockWorkspaceLE.Core
         [JsonIgnore] public Point PoleTop;
     }
 
+    /// <summary>視点。既定値は「視点をリセット」で戻る見え方。</summary>
+    public sealed class CameraData
+    {
+        public double Yaw { get; set; }
+        public double Pitch { get; set; } = 55;
+        public double Zoom { get; set; } = 1;
+        public double PanX { get; set; }
+        public double PanY { get; set; }
+        public double PanUp { get; set; }
+        public double Fov { get; set; } = 35;
+    }
+
+    /// <summary>地面に置いたオブジェクトのデータ。ワークスペースのファイルに保存する。</summary>
+    public sealed class ObjectData
+    {
+        public string Id { get; set; }
+        public string Path { get; set; }
+        public string Label { get; set; }
+        /// <summary>ObjectSize の名前。Medium は null。</summary>
+        public string Size { get; set; }
+        public string Tint { get; set; }
+        /// <summary>ObjectShape の名前。</summary>
+        public string Shape { get; set; }
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Angle { get; set; }
+        public bool Ghost { get; set; }
+        /// <summary>このオブジェクトのファイルリストの位置と大きさ（X, Y, 幅, 高さ）。</summary>
+        public double[]? ListBounds { get; set; }
+    }
+
     /// <summary>ワークスペース全体。JSON で読み書きする。</summary>
     public sealed class WorkspaceData
     {

@@ -19,7 +19,7 @@ public static class DragSession
         // A null or empty path list starts no session.
         if (paths == null || paths.Length == 0) return;
         Active = true; source = src;
-        View.BeginGhost(paths, merges: false);
+        View.BeginGhost(paths, transparent: false);
         Move();
     }
 

@@ -5,7 +5,6 @@ using System.Windows.Markup;
 using BlockWorkspaceLE.ControlPanel;
 using BlockWorkspaceLE.Core;
 using BlockWorkspaceLE.Native;
-using BlockWorkspaceLE.Rendering;
 
 namespace BlockWorkspaceLE.Workspace;
 
@@ -406,7 +405,7 @@ public partial class WorkspaceWindow : Window
             | System.Windows.Input.ModifierKeys.Control | System.Windows.Input.ModifierKeys.Shift)) != 0) return;
         var p = System.Windows.Input.Mouse.GetPosition(View);
         var eye = View.Cam.Unproject(p, 0);
-        if (View.World.OnGround(eye)) View.Pulse(View.AddObject(null, eye.X, eye.Y, decal: true));
+        if (View.World.OnGround(eye)) View.Pulse(View.AddObject(null, eye.X, eye.Y, transparent: true));
         e.Handled = true;
     }
 
@@ -566,8 +565,8 @@ public partial class WorkspaceWindow : Window
         if (!tileDragging && (p - tileDown).Length > 4)
         {
             tileDragging = true;
-            // A drag from a tile tagged "ghost" starts a decal ghost with no content strings.
-            View.BeginGhost(new string[0], decal: (string)tile.Tag == "ghost");
+            // A drag from a tile tagged "ghost" starts a transparent ghost with no content strings.
+            View.BeginGhost(new string[0], transparent: (string)tile.Tag == "ghost");
         }
         // Over a panel the ghost gets null, which hides where it would land.
         if (tileDragging) View.UpdateGhost(IsOverPanel(p) ? null : (System.Windows.Point?)e.GetPosition(View));
@@ -589,7 +588,7 @@ public partial class WorkspaceWindow : Window
             // Unproject is called with 0 for the view's center point, the same as the T key
             // placement.
             var at = View.Cam.Unproject(new System.Windows.Point(View.ActualWidth / 2, View.ActualHeight / 2), 0);
-            View.Pulse(View.AddObject(null, at.X, at.Y, decal: (string)tile.Tag == "ghost"));
+            View.Pulse(View.AddObject(null, at.X, at.Y, transparent: (string)tile.Tag == "ghost"));
         }
         tileDragging = false;
         e.Handled = true;
