@@ -27,8 +27,11 @@ public static class FaceCache
     static ImageSource blank;
     static Material ghost;
 
-    /// <summary>The paper alone: the face of an object with nothing assigned.</summary>
-    public static ImageSource BlankObject => blank ??= Render(null, WrapMode.Large, Paper);
+    /// <summary>
+    /// The paper alone, see-through: the face of an object with nothing assigned, which the
+    /// view draws among the translucent models.
+    /// </summary>
+    public static ImageSource BlankObject => blank ??= Render(null, WrapMode.Large, Color.FromArgb(0x99, Paper.R, Paper.G, Paper.B));
 
     /// <summary>A light, see-through plain material for ghost objects.</summary>
     public static Material GhostMaterial => ghost ??= Frozen(new DiffuseMaterial(Frozen(new SolidColorBrush(Color.FromArgb(0x50, 0x9C, 0xD4, 0xFF)))));
