@@ -34,8 +34,8 @@ public static class WallpaperLight
             above = Tinted(w.upper);
             fill = Tinted(w.lower);
         }
-        // Ambient and direct together just reach full strength on a face turned to the light
-        // from above, and no face drops below the ambient share.
+        // The ambient light fills in 1 − ¾·strength, so faces turned from the light stay well
+        // lit and those facing it come near full strength.
         var ambient = new AmbientLight(Scaled(fill, 1 - strength * .75));
         var sun = new DirectionalLight(Scaled(above, strength), direction);
         ambient.Freeze();
