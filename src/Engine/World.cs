@@ -264,9 +264,7 @@ public sealed class World
         if (count == contacts.Length) Array.Resize(ref contacts, count * 2);
         bool bMoves = b != null && Moves(b);
         var c = new Contact { A = a, B = b, BMoves = bMoves, N = n, RA = at - a.Pos, RB = b == null ? default : at - b.Pos };
-        float k = 1 + InverseInertia(a) * Vector3.Cross(c.RA, n).LengthSquared();
-        if (bMoves) k += 1 + InverseInertia(b) * Vector3.Cross(c.RB, n).LengthSquared();
-        c.Mass = 1 / k;
+        c.Mass = 1 / Resistance(c, n);
         float approach = Vector3.Dot(Velocity(c), n);
         c.Bounce = approach < -BounceSpeed ? -Restitution * approach : 0;
         contacts[count++] = c;
@@ -277,6 +275,17 @@ public sealed class World
 
     /// <summary>A solid cube of unit mass: I = m (2h)² / 6.</summary>
     static float InverseInertia(Block b) => 1.5f / (b.Half * b.Half);
+
+    /// <summary>
+    /// How much a unit impulse along the unit direction d changes the contact's relative
+    /// velocity along d: 1/m + |r × d|²/I for each body that moves.
+    /// </summary>
+    static float Resistance(in Contact c, Vector3 d)
+    {
+        float k = 1 + InverseInertia(c.A) * Vector3.Cross(c.RA, d).LengthSquared();
+        if (c.BMoves) k += 1 + InverseInertia(c.B) * Vector3.Cross(c.RB, d).LengthSquared();
+        return k;
+    }
 
     /// <summary>Velocity of A's contact point relative to B's.</summary>
     static Vector3 Velocity(in Contact c)
@@ -299,9 +308,7 @@ public sealed class World
         float speed = slide.Length();
         if (speed < 1e-6f) return;
         var t = slide / speed;
-        float k = 1 + InverseInertia(c.A) * Vector3.Cross(c.RA, t).LengthSquared();
-        if (c.BMoves) k += 1 + InverseInertia(c.B) * Vector3.Cross(c.RB, t).LengthSquared();
-        var jt = c.Jt - slide / k;
+        var jt = c.Jt - slide / Resistance(c, t);
         float max = Friction * c.Jn;
         if (jt.LengthSquared() > max * max) jt *= max / jt.Length();
         Apply(c, jt - c.Jt);
