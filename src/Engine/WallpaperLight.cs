@@ -9,9 +9,10 @@ using System.Windows.Media.Media3D;
 namespace BlockWorkspaceLE.Engine
 {
 /// <summary>
-/// The scene's lights: an ambient light and one directional light. With a wallpaper reading
-/// they take its colours (the upper half for the light from above, the lower for the ambient
-/// fill), so the blocks sit in the desktop's light; without one they are neutral.
+/// The scene's lights: an ambient light and one directional light. With a reading they take its
+/// colours (the wallpaper's upper half for the light from above, the lower for the ambient fill,
+/// or the accent colour for both where there is no wallpaper picture), so the blocks sit in the
+/// desktop's light; without one (the setting off) they are neutral.
 /// </summary>
 public static class WallpaperLight
 {
@@ -46,13 +47,14 @@ public static class WallpaperLight
     }
 
     /// <summary>
-    /// The average colours of the wallpaper's upper and lower halves, decoded small; null
-    /// when there is no wallpaper file or it cannot be read.
+    /// The average colours of the wallpaper's upper and lower halves, decoded small; the
+    /// system accent colour as both when there is no wallpaper file or it cannot be read.
     /// </summary>
-    public static (Color upper, Color lower)? Read()
+    public static (Color upper, Color lower) Read()
     {
+        var accent = System.Windows.SystemColors.AccentColor;
         var path = WallpaperPath();
-        if (path == null) return null;
+        if (path == null) return (accent, accent);
         try
         {
             var image = new BitmapImage();
@@ -67,7 +69,7 @@ public static class WallpaperLight
             pixels.CopyPixels(bytes, w * 4, 0);
             return (Average(bytes, w, 0, h / 2), Average(bytes, w, h / 2, h));
         }
-        catch { return null; }
+        catch { return (accent, accent); }
     }
 
     /// <summary>The current wallpaper file, or null when none is set or the file is gone.</summary>
