@@ -49,6 +49,9 @@ public partial class App : Application
             return;
         }
         DispatcherUnhandledException += OnUnhandled;
+        // 保存できなかったことはその場で知らせる
+        AppSettings.SaveFailed = (path, ex) => System.Windows.MessageBox.Show("保存できませんでした。\n" + path + "\n\n" + ex.Message,
+            "BWorkSpaceSE", MessageBoxButton.OK, MessageBoxImage.Warning);
 
         // 自己テスト中は設定を保存しない
         AppSettings.SaveDisabled = selfTest;

@@ -19,6 +19,12 @@ namespace BlockWorkspaceLE.Core
         /// <summary>Set for test runs, so that neither the settings nor the workspace is written.</summary>
         public static bool SaveDisabled { get; set; }
 
+        /// <summary>
+        /// Told the path and the error when the settings or the workspace file cannot be written;
+        /// App sets it to tell the user.
+        /// </summary>
+        public static Action<string, Exception> SaveFailed { get; set; }
+
         static string FilePath => Path.Combine(DataDir, "settings.json");
 
         public bool LightTheme { get; set; }
@@ -69,10 +75,10 @@ namespace BlockWorkspaceLE.Core
             try
             {
                 Directory.CreateDirectory(DataDir);
-                // Like WorkspaceData.SaveTo, a failed write is swallowed.
+                // Like WorkspaceData.SaveTo, a failed write is passed to SaveFailed.
                 File.WriteAllText(FilePath, JsonSerializer.Serialize(this, Json));
             }
-            catch { }
+            catch (Exception ex) { SaveFailed?.Invoke(FilePath, ex); }
         }
 
         /// <summary>Keeps every value inside what the control panel offers.</summary>

@@ -94,9 +94,17 @@ namespace BlockWorkspaceLE.Core
 
         /// <summary>
         /// Falls back to a fresh PC-and-home workspace when the file is missing or cannot be
-        /// parsed.
+        /// parsed. A file that is there but cannot be read is first moved aside as
+        /// workspace.json.(date).bad, so the next save does not overwrite it; a test run, which
+        /// saves nothing, leaves it where it is.
         /// </summary>
-        public static WorkspaceData Load() => LoadFrom(FilePath) ?? CreateDefault();
+        public static WorkspaceData Load()
+        {
+            var w = LoadFrom(FilePath);
+            if (w == null && !AppSettings.SaveDisabled && File.Exists(FilePath))
+                try { File.Move(FilePath, $"{FilePath}.{DateTime.Now:yyyyMMdd-HHmmss}.bad"); } catch { }
+            return w ?? CreateDefault();
+        }
 
         public static WorkspaceData? LoadFrom(string path)
         {
@@ -123,11 +131,11 @@ namespace BlockWorkspaceLE.Core
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                // Any failure to create the folder or write the file is swallowed, so a save that
-                // fails leaves no trace and the caller cannot tell.
+                // Any failure to create the folder or write the file is passed to SaveFailed, which
+                // tells the user.
                 File.WriteAllText(path, JsonSerializer.Serialize(this, AppSettings.Json));
             }
-            catch { }
+            catch (Exception ex) { AppSettings.SaveFailed?.Invoke(path, ex); }
         }
     }
 }

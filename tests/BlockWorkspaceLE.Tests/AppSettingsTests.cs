@@ -22,6 +22,7 @@ public sealed class AppSettingsTests : IDisposable
     {
         AppSettings.DataDir = original;
         AppSettings.SaveDisabled = false;
+        AppSettings.SaveFailed = null;
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
     }
 
@@ -98,5 +99,16 @@ public sealed class AppSettingsTests : IDisposable
 
         Assert.False(File.Exists(SettingsFile));
         Assert.Equal(60, AppSettings.Load().Fps);
+    }
+
+    [Fact]
+    public void Save_ThatCannotWrite_TellsSaveFailed()
+    {
+        Directory.CreateDirectory(SettingsFile);   // a folder where the file should go
+        string told = null;
+        AppSettings.SaveFailed = (path, _) => told = path;
+
+        new AppSettings().Save();
+        Assert.Equal(SettingsFile, told);
     }
 }
