@@ -491,14 +491,13 @@ public abstract class Thing
     string labelCacheKey;
     FormattedText labelCache;
 
-    /// <summary>Cached so layout runs only when text, scale or brush change.</summary>
+    /// <summary>Cached so layout runs only when text, typeface, size, scale or brush change.</summary>
     public FormattedText GetLabel(Typeface face, double size, System.Windows.Media.Brush brush, double pixelsPerDip)
     {
         string text = LabelText;
         if (string.IsNullOrEmpty(text)) return null;
-        // The brush is keyed by its hash code. The font size and typeface are not part of the key,
-        // so changing only those reuses the old layout.
-        string key = text + "|" + pixelsPerDip + "|" + brush.GetHashCode();
+        // The typeface and the brush are keyed by their hash codes.
+        string key = text + "|" + face.GetHashCode() + "|" + size + "|" + pixelsPerDip + "|" + brush.GetHashCode();
         if (key != labelCacheKey)
         {
             // Labels longer than 28 characters keep 27 characters plus an ellipsis, which makes

@@ -446,6 +446,7 @@ public partial class FileListWindow : Window
         bubble.MouseLeftButtonDown += Crumb_Down;
         bubble.MouseMove += Crumb_Move;
         bubble.MouseLeftButtonUp += Crumb_Up;
+        bubble.LostMouseCapture += Crumb_LostMouseCapture;
         return bubble;
     }
 
@@ -494,6 +495,21 @@ public partial class FileListWindow : Window
             Navigate((string)b.Tag);   // short press → enter
         crumbDrag = false;
         e.Handled = true;
+    }
+
+    /// <summary>
+    /// Losing capture for any other reason, while the crumb still holds it, cancels the press and
+    /// a drag without dropping it. A release or a long press clears crumbPress before releasing.
+    /// </summary>
+    private void Crumb_LostMouseCapture(object sender, MouseEventArgs e)
+    {
+        if (!ReferenceEquals(crumbPress, sender))
+            return;
+        crumbTimer.Stop();
+        crumbPress = null;
+        if (crumbDrag)
+            Workspace.DragSession.End(false);
+        crumbDrag = false;
     }
 
     private void CrumbLongPress(object? sender, EventArgs e)

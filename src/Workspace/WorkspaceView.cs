@@ -140,6 +140,8 @@ public sealed class WorkspaceView : FrameworkElement
         Cam.Fov = d.Camera.Fov;
 
         World.Objects.Clear();
+        // The cached label geometry is keyed by the object and would keep the replaced ones alive.
+        iconLabels.Clear();
         foreach (var od in d.Objects)
         {
             var o = MakeObject(od.Id, od.Path, od.Label, (float)od.X, (float)od.Y, od.Ghost,
@@ -246,15 +248,15 @@ public sealed class WorkspaceView : FrameworkElement
         // different process than the one that fires this. Without the delay, we read the
         // old values and never hear about the change.
 
-        var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        var t = new DispatcherTimer(DispatcherPriority.Normal, Dispatcher) { Interval = TimeSpan.FromSeconds(1) };
         t.Tick += (_, _) =>
         {
             t.Stop();
             ApplyLights(force: true);
         };
 
-        // The timer is started through the dispatcher because this event can arrive off the UI
-        // thread, and a DispatcherTimer runs on the dispatcher it is created on.
+        // The timer is given the view's dispatcher and started through it, because this event can
+        // arrive off the UI thread, and a DispatcherTimer otherwise runs on the thread that creates it.
         Dispatcher.BeginInvoke(t.Start);
     }
 
