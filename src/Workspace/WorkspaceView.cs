@@ -248,7 +248,7 @@ public sealed class WorkspaceView : FrameworkElement
         // different process than the one that fires this. Without the delay, we read the
         // old values and never hear about the change.
 
-        var t = new DispatcherTimer(DispatcherPriority.Normal, Dispatcher) { Interval = TimeSpan.FromSeconds(1) };
+        var t = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromSeconds(1) };
         t.Tick += (_, _) =>
         {
             t.Stop();
