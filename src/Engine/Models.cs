@@ -14,18 +14,7 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using BlockWorkspaceLE.Shell;
-using RectF = System.Windows.Rect;
-using SizeF = System.Windows.Size;
-using PointF = System.Windows.Point;
 using Quaternion = System.Numerics.Quaternion;
-using Key = System.Windows.Input.Key;
-using Cursors = System.Windows.Input.Cursors;
-using MouseButtonState = System.Windows.Input.MouseButtonState;
-using Button = System.Windows.Controls.Button;
-using TextBox = System.Windows.Controls.TextBox;
-using ComboBox = System.Windows.Controls.ComboBox;
-using MessageBox = System.Windows.MessageBox;
-using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 
 namespace BlockWorkspaceLE.Engine
 {
@@ -38,8 +27,8 @@ public static class Meshes
     /// These meshes are built lazily and then frozen, so all models share one instance of each.
     /// This lazy initialisation is not thread-safe, so it relies on being used from the UI thread.
     /// </summary>
-    public static MeshGeometry3D PerFace => perFace ??= Build(default, Radius, Segments);
-    public static MeshGeometry3D SharpPerFace => sharpPerFace ??= Build(default, 0, 1);
+    public static MeshGeometry3D PerFace => perFace ??= Build(false, Radius, Segments);
+    public static MeshGeometry3D SharpPerFace => sharpPerFace ??= Build(false, 0, 1);
     public static MeshGeometry3D Wrap => wrapMesh ??= Build(true, Radius, Segments);
 
 
@@ -223,8 +212,8 @@ public static class ObjectModels
         b.Wrapped(P(-0.5, 0.5, -0.5), V(1, 0, 0), V(0, -1, 0)); // base
         // Two opposite flaps hinged at the rim, opened by FlapAngle; their UVs
         // are mapped as if seen from above.
-        double ca = System.Math.Cos(ObjectModels.FlapAngle * System.Math.PI / 180);
-        double sa = System.Math.Sin(ObjectModels.FlapAngle * System.Math.PI / 180);
+        double ca = Math.Cos(FlapAngle * Math.PI / 180);
+        double sa = Math.Sin(FlapAngle * Math.PI / 180);
         // The flap UVs use the +Z axis as the mapping normal, so the flaps sample the top cap of
         // the wrap image instead of the image of their tilted plane.
         b.Wrapped(P(-0.5, -0.5, Rim), V(ca * FlapLength, 0, sa * FlapLength), V(0, 1, 0),
@@ -242,19 +231,18 @@ public static class ObjectModels
     {
         var b = new MeshBuilder();
         // Both short flaps rise outward from the end walls by ShortFlapAngle.
-        double sress = ObjectModels.ShortFlap * System.Math.Cos(ObjectModels.ShortFlapAngle * System.Math.PI / 180);
-        double shigh = ObjectModels.ShortFlap * System.Math.Sin(ObjectModels.ShortFlapAngle * System.Math.PI / 180);
+        double reach = ShortFlap * Math.Cos(ShortFlapAngle * Math.PI / 180);
+        double rise = ShortFlap * Math.Sin(ShortFlapAngle * Math.PI / 180);
         double flap = 0.356; // short flap hinge height
-        const double ShortHalf = ObjectModels.ShortFlapHalfWidth;
         // Back end at y=-0.5.
-        b.Plain(P(-ShortHalf, -0.5, flap), V(0.84, 0, 0), V(0, sress, shigh));
+        b.Plain(P(-ShortFlapHalfWidth, -0.5, flap), V(0.84, 0, 0), V(0, reach, rise));
         // Front end at y=+0.5.
-        b.Plain(P(ShortHalf, 0.5, flap), V(-0.84, 0, 0), V(0, -sress, shigh));
+        b.Plain(P(ShortFlapHalfWidth, 0.5, flap), V(-0.84, 0, 0), V(0, -reach, rise));
         // Rim bands along the four top edges.
-        b.Plain(P(-0.5, -0.5, Rim), V(1, 0, 0), V(0, 0.022, 0));
-        b.Plain(P(0.5, 0.5, Rim), V(-1, 0, 0), V(0, -0.022, 0));
-        b.Plain(P(0.5, -0.5, Rim), V(0, 1, 0), V(-0.022, 0, 0));
-        b.Plain(P(-0.5, 0.5, Rim), V(0, -1, 0), V(0.022, 0, 0));
+        b.Plain(P(-0.5, -0.5, Rim), V(1, 0, 0), V(0, RimBand, 0));
+        b.Plain(P(0.5, 0.5, Rim), V(-1, 0, 0), V(0, -RimBand, 0));
+        b.Plain(P(0.5, -0.5, Rim), V(0, 1, 0), V(-RimBand, 0, 0));
+        b.Plain(P(-0.5, 0.5, Rim), V(0, -1, 0), V(RimBand, 0, 0));
         return b.Done();
     }
 
@@ -281,25 +269,26 @@ public static class ObjectModels
         var plateMesh = new MeshBuilder();
         var grooveMesh = new MeshBuilder();
         var edgeMesh = new MeshBuilder();
-        // upZ is the height of one drawer. Three drawers plus two DrawerGap gaps total 0.64 + 0.06
-        // = 0.70, which fills DrawerArea 0.35 down to -0.35.
-        double f = -0.35, topX = DrawerArea, width = topX - f, upZ = 0.2133333333333333,
-               o = PlateOut, z = -0.512;
+        // drawerHeight is the height of one drawer. Three drawers plus two DrawerGap gaps total
+        // 0.64 + 0.06 = 0.70, which fills DrawerArea 0.35 down to -0.35. The plates span the same
+        // ±0.35 across, and their front is the plane y = front.
+        double left = -DrawerArea, right = DrawerArea, width = right - left, drawerHeight = 0.2133333333333333,
+               o = PlateOut, front = -0.512;
         for (int i = 0; i < 3; i++)
         {
-            // Drawer i runs from x1 down to x0. For example, i = 1 gives x1 = 0.35 - 0.2433 ≈
-            // 0.107 and x0 ≈ -0.107.
-            double x1 = DrawerArea - (i * (upZ + DrawerGap)), x0 = x1 - upZ;
+            // Drawer i runs from top down to bottom. For example, i = 1 gives top = 0.35 - 0.2433 ≈
+            // 0.107 and bottom ≈ -0.107.
+            double top = DrawerArea - (i * (drawerHeight + DrawerGap)), bottom = top - drawerHeight;
             // Dark backing, slightly larger than the plate.
-            grooveMesh.RoundRect(f - o, topX + o, x0 - o, x1 + o, PlateCorner + o, -0.5005, false);
+            grooveMesh.RoundRect(left - o, right + o, bottom - o, top + o, PlateCorner + o, -0.5005, false);
             // Plate: wrapped front face, its side wall reaching back to the box.
-            var outline = plateMesh.RoundRect(f, topX, x0, x1, PlateCorner, z, true);
-            edgeMesh.Side(outline, -0.5, z);
-            double waistZ = x1 - (upZ * 0.3), half = width * 0.16, gh = 0.017;
+            var outline = plateMesh.RoundRect(left, right, bottom, top, PlateCorner, front, true);
+            edgeMesh.Side(outline, -0.5, front);
+            double waistZ = top - (drawerHeight * 0.3), half = width * 0.16, gh = 0.017;
             // The finger groove is offset 0.0008 further out than the plate and placed 30% of the
             // drawer height below its top. Its half-width is 16% of the plate width.
-            grooveMesh.RoundRect(-half, half, waistZ - gh, waistZ + gh, gh, z - 0.0008, false);
-            if (i == 0) grooveMesh.Disc(P(topX - 0.07, z - 0.0008, x1 - 0.055), 0.018, 12); // keyhole
+            grooveMesh.RoundRect(-half, half, waistZ - gh, waistZ + gh, gh, front - 0.0008, false);
+            if (i == 0) grooveMesh.Disc(P(right - 0.07, front - 0.0008, top - 0.055), 0.018, 12); // keyhole
         }
         grooves = grooveMesh.Done(); edges = edgeMesh.Done();
         return plateMesh.Done();
@@ -354,7 +343,7 @@ public static class ObjectModels
             bool wrapped, int arc = 6)
         {
             System.Windows.Point UvOf(Point3D p) => wrapped
-                ? Meshes.WrapUv(ObjectModels.V(p.X, -0.5, p.Z), ObjectModels.V(0, -1, 0))
+                ? Meshes.WrapUv(V(p.X, -0.5, p.Z), V(0, -1, 0))
                 : new System.Windows.Point(0, 0);
 
             // The corner radius is capped at half the shorter side so that opposite arcs never
@@ -373,14 +362,14 @@ public static class ObjectModels
                 for (int i = 0; i <= arc; i++)
                 {
                     double angle = (start + 90.0 * i / arc) * Math.PI / 180;
-                    outline.Add(ObjectModels.P(cx + (r * Math.Cos(angle)), y, cz + (r * Math.Sin(angle))));
+                    outline.Add(P(cx + (r * Math.Cos(angle)), y, cz + (r * Math.Sin(angle))));
                 }
             }
-            var centre = ObjectModels.P((x0 + x1) / 2, y, (z0 + z1) / 2);
+            var centre = P((x0 + x1) / 2, y, (z0 + z1) / 2);
             int i0 = pos.Count;
-            pos.Add(centre); nor.Add(ObjectModels.V(0, -1, 0)); tex.Add(UvOf(centre));
+            pos.Add(centre); nor.Add(V(0, -1, 0)); tex.Add(UvOf(centre));
             foreach (var p in outline)
-            { pos.Add(p); nor.Add(ObjectModels.V(0, -1, 0)); tex.Add(UvOf(p)); }
+            { pos.Add(p); nor.Add(V(0, -1, 0)); tex.Add(UvOf(p)); }
             // This is a fan from the centre. It closes with modulo, so the last outline point
             // joins the first.
             for (int i = 0; i < outline.Count; i++)
@@ -401,14 +390,14 @@ public static class ObjectModels
                 // rotated in the xz plane. This smooths the shading around the arcs.
                 var prev = outline[(i - 1 + n) % n];
                 var dir = outline[(i + 1) % n] - prev;
-                var nrm = ObjectModels.V(dir.Z, 0, -dir.X);
+                var nrm = V(dir.Z, 0, -dir.X);
                 // Duplicate neighbouring points give a zero-length chord, and such a normal is
                 // left unnormalised instead of producing NaN.
                 if (nrm.LengthSquared > 1e-12) nrm.Normalize();
                 var p = outline[i];
-                pos.Add(ObjectModels.P(p.X, yBack, p.Z)); nor.Add(nrm);
+                pos.Add(P(p.X, yBack, p.Z)); nor.Add(nrm);
                 tex.Add(new System.Windows.Point(0, 0));
-                pos.Add(ObjectModels.P(p.X, yFront, p.Z)); nor.Add(nrm);
+                pos.Add(P(p.X, yFront, p.Z)); nor.Add(nrm);
                 tex.Add(new System.Windows.Point(0, 0));
             }
             for (int i = 0; i < n; i++)
@@ -422,12 +411,12 @@ public static class ObjectModels
         public void Disc(Point3D c, double r, int n)
         {
             int i0 = pos.Count;
-            pos.Add(c); nor.Add(ObjectModels.V(0, -1, 0)); tex.Add(new System.Windows.Point(0, 0));
+            pos.Add(c); nor.Add(V(0, -1, 0)); tex.Add(new System.Windows.Point(0, 0));
             for (int i = 0; i < n; i++)
             {
                 double angle = i * 2 * Math.PI / n;
-                pos.Add(ObjectModels.P(c.X + (r * Math.Cos(angle)), c.Y, c.Z + (r * Math.Sin(angle))));
-                nor.Add(ObjectModels.V(0, -1, 0)); tex.Add(new System.Windows.Point(0, 0));
+                pos.Add(P(c.X + (r * Math.Cos(angle)), c.Y, c.Z + (r * Math.Sin(angle))));
+                nor.Add(V(0, -1, 0)); tex.Add(new System.Windows.Point(0, 0));
             }
             for (int i = 0; i < n; i++) { idx.Add(i0); idx.Add(i0 + 1 + i); idx.Add(i0 + 1 + ((i + 1) % n)); }
         }
@@ -471,11 +460,11 @@ public abstract class Thing
     public float Half;
     public string Path;
     public ImageSource Face;
-    public RectF LabelRect = RectF.Empty;
+    public Rect LabelRect = Rect.Empty;
     public float Lift; // transient height above the floor
     public WrapMode Wrap;
     public string Tint;
-    public PointF[] Hull;
+    public Point[] Hull;
     public double Depth; // cached pseudo-depth
 
     public abstract string LabelText { get; }
@@ -572,7 +561,7 @@ public sealed class WorkObject : Thing
 
     public static float HalfOf(ObjectSize s) => s switch
     {
-        ObjectSize.Small => 0.175f, ObjectSize.Large => 0.375f, _ => 0.25f,
+        ObjectSize.Small => 0.175f, ObjectSize.Large => 0.375f, _ => ObjectHalf,
     };
 
     /// <summary>
