@@ -584,7 +584,7 @@ public sealed class WorkspaceView : FrameworkElement
     public WorkObject AddObject(string path, float x, float y, bool transparent = false)
 
     {
-        var half = transparent ? .25f : .25f;
+        var half = transparent ? WorkObject.GhostHalf : WorkObject.ObjectHalf;
         // The position is snapped to the 0.25 grid, then clamped so the object stays inside the
         // ground by its half-size.
         var clamped = ClampToGround(new Vector3(Snap(x), Snap(y), 0), half);
@@ -814,7 +814,7 @@ public sealed class WorkspaceView : FrameworkElement
         var onObjects = EditMode || paths.Length == 0;   // edit mode or a transparent drop: physical shape
 
         ghost.Path = paths.Length > 0 ? paths[0] : null;
-        ghost.Half = ghostTransparent ? .25f : onObjects ? .25f : .25f;
+        ghost.Half = ghostTransparent ? WorkObject.GhostHalf : onObjects ? WorkObject.ObjectHalf : Block.BlockHalf;
 
         if (ghostTransparent)
         {
@@ -1034,14 +1034,14 @@ public sealed class WorkspaceView : FrameworkElement
 
                 case DragKind.Object:
                     var target3 = Cam.Unproject(p, 0) + grabOffset;
-                    var cx = ClampToGround(new Vector3(Snap(target3.X), Snap(target3.Y), 0), movingObj.Half);
+                    var cell = ClampToGround(new Vector3(Snap(target3.X), Snap(target3.Y), 0), movingObj.Half);
 
                     // Positions snap to a 0.25 grid, so most pointer moves change nothing.
                     // Placement and WakeAll happen only when the snapped cell changes, which
                     // avoids re-waking every block on every mouse move.
-                    if (cx.X != movingObj.Pos.X || cx.Y != movingObj.Pos.Y)
+                    if (cell.X != movingObj.Pos.X || cell.Y != movingObj.Pos.Y)
                     {
-                        movingObj.PlaceAt(cx.X, cx.Y);
+                        movingObj.PlaceAt(cell.X, cell.Y);
                         World.WakeAll();
                         Kick();
                     }
@@ -1419,7 +1419,7 @@ public sealed class WorkspaceView : FrameworkElement
 
     private readonly List<FlagData> flags = new();
 
-    public BlockWorkspaceLE.Core.FlagData AddFlag(Point p)
+    public FlagData AddFlag(Point p)
 
     {
         var w = Cam.Unproject(p, 0);
@@ -1430,9 +1430,9 @@ public sealed class WorkspaceView : FrameworkElement
         return f;
     }
 
-    public BlockWorkspaceLE.Core.FlagData AddFlagAtCenter() => AddFlag(new Point(ActualWidth / 2, ActualHeight / 2));
+    public FlagData AddFlagAtCenter() => AddFlag(new Point(ActualWidth / 2, ActualHeight / 2));
 
-    public void MoveFlag(BlockWorkspaceLE.Core.FlagData f, Point p)
+    public void MoveFlag(FlagData f, Point p)
 
     {
         var w = Cam.Unproject(p, 0);
@@ -1441,28 +1441,28 @@ public sealed class WorkspaceView : FrameworkElement
         overlay.InvalidateVisual();
     }
 
-    public void EndNewFlag(BlockWorkspaceLE.Core.FlagData f, bool cancel)
+    public void EndNewFlag(FlagData f, bool cancel)
 
     {
         // A new flag outside the ground, or a cancelled one, is dropped instead of being kept.
         // Removing it is not put on the undo stack.
         if (cancel || !World.OnGround(new Vector3((float)f.X, (float)f.Y, 0)))
-            flags.Remove(f);   // dropped off the ground or escaped: cancel (the spec's 地面から出ないように制約)
+            flags.Remove(f);   // dropped off the ground or escaped: cancel
 
         SaveWorkspace();
         Redraw();
     }
 
-    private void RemoveFlag(BlockWorkspaceLE.Core.FlagData f)
+    private void RemoveFlag(FlagData f)
 
     {
         if (!flags.Remove(f)) return;
-        PushUndo(f);   // flags are personal data, as undoable as blocks (spec: 「エディット中の〜削除はUndo対象」)
+        PushUndo(f);   // flags are personal data, as undoable as blocks
         SaveWorkspace();
         Redraw();
     }
 
-    private void EditFlag(BlockWorkspaceLE.Core.FlagData f)
+    private void EditFlag(FlagData f)
 
     {
         var text = TextInputDialog.Ask(Window.GetWindow(this), "旗に書く", "旗に書く文字（改行もできます）", f.Text, true);
@@ -1472,7 +1472,7 @@ public sealed class WorkspaceView : FrameworkElement
         Redraw();
     }
 
-    private ContextMenu FlagMenu(BlockWorkspaceLE.Core.FlagData f)
+    private ContextMenu FlagMenu(FlagData f)
 
     {
         var menu = new ContextMenu();
@@ -1513,7 +1513,7 @@ public sealed class WorkspaceView : FrameworkElement
 
     private double flagStartX, flagStartY;
 
-    private BlockWorkspaceLE.Core.FlagData HitTestFlag(Point p, out FlagPart part)
+    private FlagData HitTestFlag(Point p, out FlagPart part)
 
     {
         // Flags are drawn in list order, so the last one is on top. Testing from the end picks it
@@ -1592,7 +1592,7 @@ public sealed class WorkspaceView : FrameworkElement
             case FlagPart.Width:
                 // Width follows the pointer's x from the cloth's left edge, kept between 50 and
                 // 480 px.
-                f.Width = Math.Clamp(p.X - f.Cloth.Left, 50, 480);   // right edge follows the pointer (spec: 右端または角を外側へ動かす)
+                f.Width = Math.Clamp(p.X - f.Cloth.Left, 50, 480);   // right edge follows the pointer
                 break;
             case FlagPart.Height:
                 // The cloth's bottom is fixed by the pole height, so height is measured from there
@@ -1618,7 +1618,7 @@ public sealed class WorkspaceView : FrameworkElement
         {
             if (flagPart == FlagPart.Body && !World.OnGround(new Vector3((float)f.X, (float)f.Y, 0)))
             {
-                // Dragged off the ground: put it back where it started (the spec's 地面から出ない)
+                // Dragged off the ground: put it back where it started
 
                 // and remove it, undoably.
 
@@ -1708,8 +1708,8 @@ public sealed class WorkspaceView : FrameworkElement
         // Under the footprint, centred on the ground point.
 
         var drop = o.Hull.Max(p => p.Y);
-        var bore = Cam.Project(o.DrawPos);
-        var origin = new Point(bore.X - IconLabelWidth / 2, drop + 3);
+        var centre = Cam.Project(o.DrawPos);
+        var origin = new Point(centre.X - IconLabelWidth / 2, drop + 3);
         dc.PushTransform(new System.Windows.Media.TranslateTransform(origin.X, origin.Y));
 
         // Wide to narrow: each translucent stroke stacks on the last, so the halo is darkest right
@@ -1774,35 +1774,34 @@ public sealed class WorkspaceView : FrameworkElement
         foreach (var f in flags)
 
         {
-            var bore = Cam.Project(new Vector3((float)f.X, (float)f.Y, 0));
+            var foot = Cam.Project(new Vector3((float)f.X, (float)f.Y, 0));
 
-            double poleHeight = PoleClearance;   // cloth sits 14px above the ground point
             // The cloth hangs above the foot by PoleClearance (14 px) and grows upward as its
             // height increases.
-            var clothY = bore.Y - poleHeight - f.Height;
+            var clothY = foot.Y - PoleClearance - f.Height;
             double step = 1;   // a touch further right than the pole, so the pole doesn't sit on the cloth's own edge
 
-            var cloth = new Rect(bore.X + step, clothY, f.Width, f.Height);
+            var cloth = new Rect(foot.X + step, clothY, f.Width, f.Height);
             // Cloth and pole positions are stored on the flag each frame for hit testing, so they
             // must match what is drawn here.
             f.Cloth = cloth;
-            f.PoleBase = bore;
-            f.PoleTop = new Point(bore.X, clothY - 3);   // extended 3px past the cloth's top
+            f.PoleBase = foot;
+            f.PoleTop = new Point(foot.X, clothY - 3);   // extended 3px past the cloth's top
 
             // a flag off the ground is drawn faded
 
-            bool jumping = !World.OnGround(new Vector3((float)f.X, (float)f.Y, 0));
+            bool offGround = !World.OnGround(new Vector3((float)f.X, (float)f.Y, 0));
 
             // Every PushOpacity here has a matching Pop at the end of the loop, under the same
             // condition.
-            if (jumping) dc.PushOpacity(.45);
+            if (offGround) dc.PushOpacity(.45);
 
             // Pole base shadow
 
-            dc.DrawEllipse(FlagFoot, null, bore, 7, 3);
+            dc.DrawEllipse(FlagFoot, null, foot, 7, 3);
 
-            dc.DrawLine(PoleEdgePen, f.PoleTop, bore);
-            dc.DrawLine(PolePen, f.PoleTop, bore);
+            dc.DrawLine(PoleEdgePen, f.PoleTop, foot);
+            dc.DrawLine(PolePen, f.PoleTop, foot);
             dc.DrawEllipse(Brushes.White, ClothEdgePen, f.PoleTop, 3.5, 3.5);
 
             // cloth drawn at its own (X, Y, W, H) rectangle; the shadow is offset, so drag
@@ -1832,9 +1831,9 @@ public sealed class WorkspaceView : FrameworkElement
 
             // top padding 4, then the text centred in what's left of the cloth
             var textY = clothY + 4 + Math.Max(1, (f.Height - 8 - ft.Height) / 2);
-            dc.DrawText(ft, new Point(bore.X + step + 9, textY));
+            dc.DrawText(ft, new Point(foot.X + step + 9, textY));
 
-            if (jumping) dc.Pop();
+            if (offGround) dc.Pop();
         }
     }
 
@@ -1958,13 +1957,12 @@ public sealed class WorkspaceView : FrameworkElement
         {
             // one ellipse on the ground where the centre's shadow falls
 
-            var top = t.DrawPos - light * (t.DrawPos.Z / light.Z);
-            var slide = top;
-            double radius = half * 1.0 * (1 + .2 * liftNow);
+            var centre = t.DrawPos - light * (t.DrawPos.Z / light.Z);
+            double radius = half * (1 + .2 * liftNow);
             dc.PushTransform(new System.Windows.Media.MatrixTransform(
-                Cam.GroundMatrixAt(slide.X, slide.Y)));
+                Cam.GroundMatrixAt(centre.X, centre.Y)));
             dc.PushOpacity(veil);
-            dc.DrawEllipse(ShadowEllipse, null, new Point(slide.X, slide.Y), radius, radius);
+            dc.DrawEllipse(ShadowEllipse, null, new Point(centre.X, centre.Y), radius, radius);
             dc.Pop();
             dc.Pop();
             return;
@@ -2018,7 +2016,6 @@ public sealed class WorkspaceView : FrameworkElement
         }
 
         dc.Pop();
-        return;
     }
 
     // ---- drawing --------------------------------------------------------
