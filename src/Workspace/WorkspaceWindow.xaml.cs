@@ -104,7 +104,7 @@ public partial class WorkspaceWindow : Window
     /// <summary>WM_WINDOWPOSCHANGING: Zオーダーが変わる時は挿入先をデスクトップの直前に差し替える。</summary>
     private nint WndProc(nint h, int msg, nint wParam, nint lParam, ref bool handled)
     {
-        if (msg == 0x46 /*WM_WINDOWPOSCHANGING*/)
+        if (msg == Native.Win32.WM_WINDOWPOSCHANGING)
         {
             // WM_WINDOWPOSCHANGING runs before the move, so editing hwndInsertAfter and writing
             // the struct back redirects every z-order change, including ones started by other apps
@@ -133,7 +133,7 @@ public partial class WorkspaceWindow : Window
         nint w = Native.Win32.GetTopWindow(IntPtr.Zero);
         // The walk is capped at 4096 windows so a z-order list that changes or loops mid-walk
         // cannot hang the UI thread.
-        for (int guard = 0; w != IntPtr.Zero && guard < 4096; w = Native.Win32.GetWindow(w, 2 /*GW_HWNDNEXT*/), guard++)
+        for (int guard = 0; w != IntPtr.Zero && guard < 4096; w = Native.Win32.GetWindow(w, Native.Win32.GW_HWNDNEXT), guard++)
         {
             if (w != hwnd && Native.Win32.IsWindowVisible(w) && Native.Win32.IsDesktopWindowClass(w))
             {
@@ -216,12 +216,11 @@ public partial class WorkspaceWindow : Window
     /// </summary>
     private void MinimizeOthers()
     {
-        // Win down, M down, M up, Win up; the key-up flag is 2, and releasing in reverse order
-        // keeps Win from staying held.
-        Native.Win32.keybd_event(0x5B, 0, 0, UIntPtr.Zero);
-        Native.Win32.keybd_event(0x4D, 0, 0, UIntPtr.Zero);
-        Native.Win32.keybd_event(0x4D, 0, 2, UIntPtr.Zero);
-        Native.Win32.keybd_event(0x5B, 0, 2, UIntPtr.Zero);
+        // Win down, M down, M up, Win up; releasing in reverse order keeps Win from staying held.
+        Native.Win32.keybd_event(Native.Win32.VK_LWIN, 0, 0, UIntPtr.Zero);
+        Native.Win32.keybd_event(Native.Win32.VK_M, 0, 0, UIntPtr.Zero);
+        Native.Win32.keybd_event(Native.Win32.VK_M, 0, Native.Win32.KEYEVENTF_KEYUP, UIntPtr.Zero);
+        Native.Win32.keybd_event(Native.Win32.VK_LWIN, 0, Native.Win32.KEYEVENTF_KEYUP, UIntPtr.Zero);
     }
 
     private void RestoreIfMinimized()
@@ -241,7 +240,7 @@ public partial class WorkspaceWindow : Window
         bool dropped = false;
         // This read-only walk runs first, so the costly SetWindowPos pass below only runs once a
         // desktop window has really come in front.
-        for (var c = Native.Win32.GetTopWindow(IntPtr.Zero); c != IntPtr.Zero && c != hwnd; c = Native.Win32.GetWindow(c, 2))
+        for (var c = Native.Win32.GetTopWindow(IntPtr.Zero); c != IntPtr.Zero && c != hwnd; c = Native.Win32.GetWindow(c, Native.Win32.GW_HWNDNEXT))
             if (Native.Win32.IsWindowVisible(c) && Native.Win32.IsDesktopWindowClass(c)) { dropped = true; break; }
         if (!dropped) return;
         // 本窓より手前の可視デスクトップ窓を最下層へ押し下げてから戻る。
@@ -251,7 +250,7 @@ public partial class WorkspaceWindow : Window
             // The next handle is taken before SetWindowPos moves c to the bottom; reading it
             // afterwards would continue from the bottom of the list and skip the remaining
             // windows.
-            next = Native.Win32.GetWindow(c, 2);
+            next = Native.Win32.GetWindow(c, Native.Win32.GW_HWNDNEXT);
             if (Native.Win32.IsWindowVisible(c) && Native.Win32.IsDesktopWindowClass(c))
                 Native.Win32.SetWindowPos(c, Native.Win32.HWND_BOTTOM, 0, 0, 0, 0,
                     Native.Win32.SWP_NOMOVE | Native.Win32.SWP_NOSIZE | Native.Win32.SWP_NOACTIVATE);
@@ -265,7 +264,7 @@ public partial class WorkspaceWindow : Window
     /// </summary>
     private void Poll(object? sender, EventArgs e)
     {
-        bool down = Native.Win32.IsButtonDown(1);
+        bool down = Native.Win32.IsButtonDown(Native.Win32.VK_LBUTTON);
         if (down && !wasDown)
         {
             Native.Win32.GetCursorPos(out pressAt);
@@ -404,8 +403,8 @@ public partial class WorkspaceWindow : Window
         if ((System.Windows.Input.Keyboard.Modifiers & (System.Windows.Input.ModifierKeys.Alt
             | System.Windows.Input.ModifierKeys.Control | System.Windows.Input.ModifierKeys.Shift)) != 0) return;
         var p = System.Windows.Input.Mouse.GetPosition(View);
-        var eye = View.Cam.Unproject(p, 0);
-        if (View.World.OnGround(eye)) View.Pulse(View.AddObject(null, eye.X, eye.Y, transparent: true));
+        var at = View.Cam.Unproject(p, 0);
+        if (View.World.OnGround(at)) View.Pulse(View.AddObject(null, at.X, at.Y, transparent: true));
         e.Handled = true;
     }
 
@@ -569,7 +568,7 @@ public partial class WorkspaceWindow : Window
             View.BeginGhost(new string[0], transparent: (string)tile.Tag == "ghost");
         }
         // Over a panel the ghost gets null, which hides where it would land.
-        if (tileDragging) View.UpdateGhost(IsOverPanel(p) ? null : (System.Windows.Point?)e.GetPosition(View));
+        if (tileDragging) View.UpdateGhost(IsOverPanel(p) ? null : e.GetPosition(View));
     }
 
     private void NewObject_Up(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -581,7 +580,7 @@ public partial class WorkspaceWindow : Window
         if (tileDragging)
         {
             // パネルの上で放したら置かない
-            View.EndGhost(IsOverPanel(p) ? null : (System.Windows.Point?)e.GetPosition(View));
+            View.EndGhost(IsOverPanel(p) ? null : e.GetPosition(View));
         }
         else
         {
