@@ -55,7 +55,7 @@ public static class SelfTest
                 var shots = view.World.Blocks.Select(b =>
                 {
                     var p = view.Cam.Project(b.Pos);
-                    var sc = ((Visual)view).PointToScreen(p);
+                    var sc = view.PointToScreen(p);
                     return $"{(int)sc.X}\t{(int)sc.Y}\t{Path.GetFileName(b.Path)}";
                 }).ToList();
                 view.SetEditMode(true);
@@ -69,7 +69,7 @@ public static class SelfTest
                         if (th != null)
                         {
                             var p = th.PointToScreen(new System.Windows.Point(th.ActualWidth / 2, th.ActualHeight / 2));
-                            var right = ((Visual)s).PointToScreen(new System.Windows.Point(s.ActualWidth, s.ActualHeight / 2));
+                            var right = s.PointToScreen(new System.Windows.Point(s.ActualWidth, s.ActualHeight / 2));
                             shots.Add($"{(int)p.X}\t{(int)p.Y}\tslider {name} thumb (right end x={(int)right.X}, " +
                                 $"value={s.Value:0.00}, thumb {th.ActualWidth:0}x{th.ActualHeight:0})");
                         }
@@ -248,7 +248,7 @@ public static class SelfTest
             {
                 Shot("01_falling");
                 foreach (var n in new[] { "FlagButton", "EditButton", "UndoButton" })
-                    if (((FrameworkElement)App.Workspace).FindName(n) is FrameworkElement fe && fe is Button)
+                    if (App.Workspace.FindName(n) is FrameworkElement fe && fe is Button)
                         Log($"size {n}: {fe.ActualWidth:0.0} x {fe.ActualHeight:0.0}" +
                             (fe is Button b && b.Content is FrameworkElement c ? $"  content {c.ActualWidth:0.0} x {c.ActualHeight:0.0}" : ""));
             }),
@@ -280,9 +280,9 @@ public static class SelfTest
             (7.5, () => { Shot("05_after_throw"); State("after throw"); Log($"canUndo={view.CanUndo}"); }),
             (7.6, () => { view.Undo(); Log("undo"); }),
             (10.0, () => { Shot("06_after_undo"); State("after undo"); }),
-            (10.1, () => { App.Settings.Shadow = ShadowMode.Simple; ((UIElement)view).InvalidateVisual(); }),
+            (10.1, () => { App.Settings.Shadow = ShadowMode.Simple; view.InvalidateVisual(); }),
             (10.3, () => { Shot("07_shadow_simple"); }),
-            (10.4, () => { App.Settings.Shadow = ShadowMode.None; ((UIElement)view).InvalidateVisual(); }),
+            (10.4, () => { App.Settings.Shadow = ShadowMode.None; view.InvalidateVisual(); }),
             (10.6, () => { Shot("08_shadow_none"); }),
             // 物の見た目の確認用。色・形・大きさの違いを並べて撮る
             (10.65, () =>
@@ -340,7 +340,7 @@ public static class SelfTest
             // ファイルリストも画面と同じ配色に切り替わることの確認
             (12.35, () => { App.Settings.LightTheme = !App.Settings.LightTheme; App.ApplyTheme(); }),
             (12.9, () => ShotWindow<FileListWindow>("10b_filelist_other_theme")),
-            (12.92, () => System.Linq.Enumerable.OfType<FileListWindow>(Application.Current.Windows).FirstOrDefault()?.Navigate(source)),  // 表示するフォルダーを source に切り替える
+            (12.92, () => Application.Current.Windows.OfType<FileListWindow>().FirstOrDefault()?.Navigate(source)),  // 表示するフォルダーを source に切り替える
             // タスクバーを出す設定に変えても同じ窓のまま、表示も失われないこと
             (13.3, () =>
             {
@@ -524,7 +524,7 @@ public static class SelfTest
     private static void Shot(string name)
     {
         // Only the window content is captured, so the window frame is not included.
-        var workspace = (FrameworkElement)((ContentControl)App.Workspace).Content;
+        var workspace = (FrameworkElement)App.Workspace.Content;
         workspace.UpdateLayout();
         Save(workspace, name, Color.FromRgb(42, 74, 110));
     }
@@ -532,7 +532,7 @@ public static class SelfTest
     private static void ShotWindow<T>(string name) where T : Window
     {
         var w = Application.Current.Windows.OfType<T>().FirstOrDefault();
-        var root = (w as ContentControl)?.Content as FrameworkElement;
+        var root = w?.Content as FrameworkElement;
         // The background follows the theme: light gets WhiteSmoke, otherwise dark grey.
         if (root != null) Save(root, name, w.ThemeMode == ThemeMode.Light || App.Settings.LightTheme ? Colors.WhiteSmoke : Color.FromRgb(32, 32, 32));
         else Log("window not found: " + typeof(T).Name);
