@@ -114,12 +114,12 @@ public sealed class FileEntry
         return list;
     }
 
-    /// <summary>Req15's folder buttons: one fresh read of the top level's sub-folders,
+    /// <summary>The folder menus: one fresh read of the top level's sub-folders,
     /// collected in StrCmpLogicalW order (numbers sort numerically).</summary>
     public static List<string> SubFolders(string folder)
     {
         if (ShellOps.IsPc(folder))
-            return new List<FileEntry>(ReadDrives()).ConvertAll(e => e.Path);
+            return ReadDrives().ConvertAll(e => e.Path);
         var list = new List<string>();
         try
         {

@@ -6,8 +6,8 @@ using BlockWorkspaceLE.Shell;
 namespace BlockWorkspaceLE.FileList;
 
 /// <summary>
-/// Opens file-list windows (Req13/Req14: one per origin — a second click on the same
-/// adjuster, or on the same menu item, moves the existing window's to this origin).
+/// Opens file-list windows (one per origin — opening the same origin again, from the same
+/// object or the same menu item, moves the existing window to the folder).
 /// </summary>
 public static class FileListManager
 {

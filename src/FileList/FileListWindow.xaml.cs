@@ -600,7 +600,7 @@ public partial class FileListWindow : Window
         if (Keyboard.Modifiers != ModifierKeys.None)
             return;
         var item = FindAncestor<System.Windows.Controls.ListViewItem>(src);
-        FileEntry? hit = (item as FrameworkElement)?.DataContext as FileEntry;
+        FileEntry? hit = item?.DataContext as FileEntry;
         // A double-click on empty space is still consumed, so it does not start a marquee.
         if (e.ClickCount >= 2)
         {

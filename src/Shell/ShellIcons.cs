@@ -174,22 +174,22 @@ public static class ShellIcons
 
         // Any colour channel above its alpha cannot be premultiplied, so the data is read as
         // straight alpha; otherwise it is treated as premultiplied.
-        bool any = false, premul = false;
+        bool any = false, straight = false;
         for (int i = 0; i < bits.Length; i += 4)
         {
             byte a = bits[i + 3];
             if (a != 0) any = true;
-            if (bits[i] > a || bits[i + 1] > a || bits[i + 2] > a) premul = true;
+            if (bits[i] > a || bits[i + 1] > a || bits[i + 2] > a) straight = true;
         }
         // An all-zero alpha channel means the bitmap carries no alpha, so every pixel is made
         // opaque to keep it from showing as fully transparent.
         if (!any)
         {
             for (int i = 3; i < bits.Length; i += 4) bits[i] = 255;
-            premul = false;
+            straight = false;
         }
 
-        var format = premul ? PixelFormats.Bgra32 : PixelFormats.Pbgra32;
+        var format = straight ? PixelFormats.Bgra32 : PixelFormats.Pbgra32;
         var img = BitmapSource.Create(w, h, 96, 96, format, null, bits, w * 4);
         img.Freeze();
         return img;
